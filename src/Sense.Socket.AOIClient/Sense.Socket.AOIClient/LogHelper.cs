@@ -1,0 +1,9 @@
+namespace Sense.Socket.AOIClient
+{
+    public static class LogHelper
+    {
+        public static void DebugConsoleOutput(string content)
+        {
+        }
+    }
+}
