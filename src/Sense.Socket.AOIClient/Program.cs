@@ -95,6 +95,10 @@ namespace Sense.Socket.AOIClient
                 {
                     var data = PlatformSocketHandler.GetAllMaterial(PlatformSocketClient.Instance, false);
                 }
+                else if (line == "load")
+                {
+                    LoadData();
+                }
                 else if (line == "import")
                 {
                     var data = PlatformSocketHandler.ReloadLocalData(PlatformSocketClient.Instance);

@@ -4,6 +4,7 @@ namespace Sense.Socket.AOIClient
     {
         public static void DebugConsoleOutput(string content)
         {
+            Console.WriteLine(content);
         }
     }
 }

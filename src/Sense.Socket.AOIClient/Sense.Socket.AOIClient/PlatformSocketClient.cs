@@ -91,6 +91,7 @@ namespace Sense.Socket.AOIClient
             if (File.Exists(dbPath))
             {
                 DBContext.Init(DbType.Sqlite, "Data Source=" + dbPath + ";Cache=Shared");
+                new CodeFirstCommand(DbType.Sqlite, "Data Source=" + dbPath + ";Cache=Shared").Init();
             }
         }
 
