@@ -63,6 +63,9 @@ namespace Sense.Socket.AOIClient.Tests
             var timer = (System.Timers.Timer)Field("_timer").GetValue(Client)!;
             Field("_retryGapTime").SetValue(Client, 100);
             timer.Interval = 200;
+            var console = Console.Out;
+            var output = new StringWriter();
+            Console.SetOut(TextWriter.Synchronized(output));
             try
             {
                 _platform.Server.Stop();
@@ -74,7 +77,9 @@ namespace Sense.Socket.AOIClient.Tests
             finally
             {
                 timer.Interval = 20000;
+                Console.SetOut(console);
             }
+            Assert.Contains("心跳包机制断线重连成功", output.ToString());
         }
 
         [Fact]
