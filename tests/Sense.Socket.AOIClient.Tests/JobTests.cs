@@ -65,13 +65,18 @@ namespace Sense.Socket.AOIClient.Tests
             timer.Interval = 200;
             var console = Console.Out;
             var output = new StringWriter();
-            Console.SetOut(TextWriter.Synchronized(output));
+            var log = TextWriter.Synchronized(output);
+            Console.SetOut(log);
             try
             {
                 _platform.Server.Stop();
                 Assert.True(WaitFor(() => !Client.Client.IsConnected));
                 _platform.Server.Start(_platform.Port);
-                Assert.True(WaitFor(() => Client.Client.IsConnected));
+                Assert.True(WaitFor(() =>
+                {
+                    lock (log)
+                        return output.ToString().Contains("心跳包机制断线重连成功");
+                }));
                 Assert.True(Client.GetMaterialByName("料型A").IsSuccess);
             }
             finally
@@ -79,7 +84,6 @@ namespace Sense.Socket.AOIClient.Tests
                 timer.Interval = 20000;
                 Console.SetOut(console);
             }
-            Assert.Contains("心跳包机制断线重连成功", output.ToString());
         }
 
         [Fact]
