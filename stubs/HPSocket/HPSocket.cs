@@ -139,15 +139,15 @@ namespace HPSocket.Tcp
                 while (true)
                 {
                     stream.ReadExactly(header);
-                    var size = BitConverter.ToUInt32(header) & 0x3FFFFF;
-                    if (size > MaxPackSize || BitConverter.ToUInt32(header) >> 22 != PackHeaderFlag)
+                    var value = BitConverter.ToUInt32(header);
+                    if ((value & 0x3FFFFF) > MaxPackSize || value >> 22 != PackHeaderFlag)
                         break;
-                    var body = new byte[size];
+                    var body = new byte[value & 0x3FFFFF];
                     stream.ReadExactly(body);
                     OnReceive?.Invoke(this, body);
                 }
             }
-            catch (Exception e) when (e is IOException || e is ObjectDisposedException || e is EndOfStreamException)
+            catch (Exception e) when (e is IOException || e is ObjectDisposedException)
             {
                 operation = SocketOperation.Receive;
             }

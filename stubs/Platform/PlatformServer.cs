@@ -16,6 +16,7 @@ namespace Sense
     public class PlatformServer
     {
         private const int MaxPackSize = 1024 * 1024 * 4 - 1;
+        private const int ChunkSize = MaxPackSize - 1000;
         private readonly ConcurrentDictionary<TcpClient, string> _clients = new ConcurrentDictionary<TcpClient, string>();
         private readonly ConcurrentDictionary<string, MemoryStream> _files = new ConcurrentDictionary<string, MemoryStream>();
         private TcpListener? _listener;
@@ -111,8 +112,9 @@ namespace Sense
                     if (content.Length < file.Lenght)
                         break;
                     _files.TryRemove(file.FileId, out _);
-                    if (Md5(content.ToArray()) == file.Md5)
-                        Handle(tcp, RequestPacket.Parser.ParseFrom(content.ToArray()));
+                    var whole = content.ToArray();
+                    if (Md5(whole) == file.Md5)
+                        Handle(tcp, RequestPacket.Parser.ParseFrom(whole));
                     else
                         Console.WriteLine($"BigPackage {file.FileId}: Md5校验失败");
                     break;
@@ -178,7 +180,7 @@ namespace Sense
             }
             var fileId = Guid.NewGuid().ToString();
             var md5 = Md5(data);
-            for (int offset = 0; offset < data.Length; offset += MaxPackSize - 1000)
+            for (int offset = 0; offset < data.Length; offset += ChunkSize)
             {
                 var chunk = new ResponsePacket { PacketType = PacketType.BigPackage, IsSuccess = true };
                 chunk.ResponseDatas.Add(Any.Pack(new FileParam
@@ -186,7 +188,7 @@ namespace Sense
                     FileId = fileId,
                     Lenght = data.Length,
                     Md5 = md5,
-                    Content = ByteString.CopyFrom(data, offset, Math.Min(MaxPackSize - 1000, data.Length - offset))
+                    Content = ByteString.CopyFrom(data, offset, Math.Min(ChunkSize, data.Length - offset))
                 }));
                 WritePack(tcp, chunk.ToByteArray());
             }

@@ -81,7 +81,7 @@ namespace SqlSugar
 
         public SugarCommand Deleteable<T>()
         {
-            return new SugarCommand(() => Execute($"DELETE FROM {Table(typeof(T))}", Array.Empty<PropertyInfo>(), null));
+            return new SugarCommand(() => Execute($"DELETE FROM {Table(typeof(T))}"));
         }
 
         public void BeginTran()
@@ -121,12 +121,12 @@ namespace SqlSugar
             return type.GetProperties(BindingFlags.Public | BindingFlags.Instance).Where(p => p.CanWrite).ToArray();
         }
 
-        internal int Execute(string sql, PropertyInfo[] columns, object? row)
+        internal int Execute(string sql, PropertyInfo[]? columns = null, object? row = null)
         {
             lock (_lock)
             {
                 using var command = Command(sql);
-                foreach (var column in columns)
+                foreach (var column in columns ?? Array.Empty<PropertyInfo>())
                 {
                     var value = column.GetValue(row);
                     command.Parameters.AddWithValue("@" + column.Name, value is Guid ? value.ToString() : value ?? DBNull.Value);
@@ -198,7 +198,7 @@ namespace SqlSugar
 
         public bool CreateDatabase()
         {
-            _client.Execute("SELECT 1", Array.Empty<PropertyInfo>(), null);
+            _client.Execute("SELECT 1");
             return true;
         }
     }
@@ -222,7 +222,7 @@ namespace SqlSugar
                     var sqlType = c.PropertyType == typeof(int) || c.PropertyType == typeof(bool) ? "INTEGER" : "TEXT";
                     return $"{c.Name} {sqlType}{(attribute.IsPrimaryKey ? " PRIMARY KEY" : "")}{(attribute.IsNullable ? "" : " NOT NULL")}";
                 });
-                _client.Execute($"CREATE TABLE IF NOT EXISTS {SqlSugarClient.Table(type)} ({string.Join(",", columns)})", Array.Empty<PropertyInfo>(), null);
+                _client.Execute($"CREATE TABLE IF NOT EXISTS {SqlSugarClient.Table(type)} ({string.Join(",", columns)})");
             }
         }
     }
