@@ -8,7 +8,7 @@ namespace Sense.Socket.AOIClient.DataService
         public static SqlSugarScope DB { get; private set; }
         private static ConnectionConfig _config;
         private static Action<SqlSugarClient> _configAction;
-        public static bool IsFinishInit => _config == null;
+        public static bool IsFinishInit => _config != null;
 
         public static void Init(DbType type, string connectionString)
         {
@@ -44,7 +44,8 @@ namespace Sense.Socket.AOIClient.DataService
         public static void ConfigureClientAction(Action<SqlSugarClient> action)
         {
             _configAction = action;
-            DB = new SqlSugarScope(_config, _configAction);
+            if (IsFinishInit)
+                DB = new SqlSugarScope(_config, _configAction);
         }
     }
 }

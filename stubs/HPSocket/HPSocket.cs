@@ -121,6 +121,7 @@ namespace HPSocket.Tcp
             _tcp?.Close();
             if (_receiveThread != null && _receiveThread != Thread.CurrentThread)
                 _receiveThread.Join();
+            _stopped.Set();
             return true;
         }
 

@@ -36,9 +36,13 @@ namespace Sense.Socket.AOIClient.Tests
             if (Client.Client?.IsConnected != true)
             {
                 Client.Init("AOI");
-                Client.Start();
+                _start = new Thread(Client.Start) { IsBackground = true };
+                _start.Start();
+                WaitFor(() => ((System.Timers.Timer)Field("_timer").GetValue(Client)!).Enabled);
             }
         }
+
+        private static Thread? _start;
 
         private static PlatformSocketClient Client => PlatformSocketClient.Instance;
 
@@ -71,6 +75,9 @@ namespace Sense.Socket.AOIClient.Tests
             {
                 _platform.Server.Stop();
                 Assert.True(WaitFor(() => !Client.Client.IsConnected));
+                var cpu = System.Diagnostics.Process.GetCurrentProcess().TotalProcessorTime;
+                Thread.Sleep(1000);
+                Assert.True(System.Diagnostics.Process.GetCurrentProcess().TotalProcessorTime - cpu < TimeSpan.FromMilliseconds(500));
                 _platform.Server.Start(_platform.Port);
                 Assert.True(WaitFor(() =>
                 {
@@ -78,6 +85,7 @@ namespace Sense.Socket.AOIClient.Tests
                         return output.ToString().Contains("心跳包机制断线重连成功");
                 }));
                 Assert.True(Client.GetMaterialByName("料型A").IsSuccess);
+                Assert.True(_start!.IsAlive);
             }
             finally
             {
@@ -94,6 +102,7 @@ namespace Sense.Socket.AOIClient.Tests
             Assert.True(WaitFor(() => Client.Client != before && Client.Client.IsConnected));
             _platform.Server.SendSystem("stop");
             Assert.True(WaitFor(() => !Client.Client.HasStarted));
+            Assert.True(WaitFor(() => !_start!.IsAlive));
         }
 
         [Fact]
@@ -331,12 +340,17 @@ namespace Sense.Socket.AOIClient.Tests
             var configured = new List<SqlSugarClient>();
             try
             {
-                DBContext.Init(new ConnectionConfig { DbType = DbType.Sqlite, ConnectionString = path });
+                typeof(DBContext).GetField("_config", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, null);
+                Assert.False(DBContext.IsFinishInit);
                 DBContext.ConfigureClientAction(configured.Add);
+                DBContext.Init(new ConnectionConfig { DbType = DbType.Sqlite, ConnectionString = path });
+                Assert.True(DBContext.IsFinishInit);
                 Assert.Single(configured);
+                DBContext.ConfigureClientAction(configured.Add);
+                Assert.Equal(2, configured.Count);
                 Assert.True(DBContext.InitTable(typeof(NgTemplate)));
                 DBContext.Init(DbType.Sqlite, path);
-                Assert.Equal(2, configured.Count);
+                Assert.Equal(3, configured.Count);
                 Assert.True(new DBService().GetAllMaterials().IsSuccess);
                 Assert.Empty(new DBService().GetConfigurationByObjValue("AlgorithmGeneralParam").Datas);
             }

@@ -111,11 +111,12 @@ namespace Sense.Socket.AOIClient
 
                 while (true)
                 {
-                    if (!_cancellationTokenSource.Token.IsCancellationRequested)
+                    if (_cancellationTokenSource.Token.IsCancellationRequested)
                     {
                         break;
                     }
                     bool b = Client.Wait(-1);
+                    _cancellationTokenSource.Token.WaitHandle.WaitOne(_retryGapTime);
                 }
             }
         }
