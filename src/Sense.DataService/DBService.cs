@@ -75,15 +75,15 @@ namespace Sense.Socket.AOIClient.DataService
             var response = new ResponseData<NgTemplateItemBuf>();
             try
             {
-                if (!Guid.TryParse(templateId, out Guid materialIdGuid))
+                if (!Guid.TryParse(templateId, out Guid templateIdGuid))
                 {
                     response.IsSuccess = false;
                     response.ErrorMsg = "templateId解析失败";
                     return response;
                 }
-                var ngTemplates = DBContext.DB.Queryable<NgTemplateItem>().Where(i => i.TemplateId == materialIdGuid).ToList();
+                var ngTemplateItems = DBContext.DB.Queryable<NgTemplateItem>().Where(i => i.TemplateId == templateIdGuid).ToList();
                 response.IsSuccess = true;
-                response.Datas = MapperManager.Instance.Map<List<NgTemplateItem>, List<NgTemplateItemBuf>>(ngTemplates);
+                response.Datas = MapperManager.Instance.Map<List<NgTemplateItem>, List<NgTemplateItemBuf>>(ngTemplateItems);
                 return response;
             }
             catch (Exception e)

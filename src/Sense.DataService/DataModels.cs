@@ -286,11 +286,11 @@ namespace Sense.Socket.AOIClient.DataService
         static MapperManager()
         {
             var config = new MapperConfigurationExpression();
-            foreach (var file in typeof(MapperManager).Assembly.GetTypes())
+            foreach (var type in typeof(MapperManager).Assembly.GetTypes())
             {
-                if (file.IsSubclassOf(typeof(Profile)))
+                if (type.IsSubclassOf(typeof(Profile)))
                 {
-                    config.AddProfile(file);
+                    config.AddProfile(type);
                 }
             }
 

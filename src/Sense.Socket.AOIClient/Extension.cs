@@ -5,7 +5,6 @@ using Sense.Socket.AOIClient.DataService;
 using System.Collections.Concurrent;
 using System.IO;
 using Newtonsoft.Json;
-using Configuration = Sense.Client.Proto.ConfigurationBuf;
 
 namespace Sense.Socket.AOIClient
 {
@@ -169,9 +168,9 @@ namespace Sense.Socket.AOIClient
                     ClassName = nameof(MaterialTypeRepository),
                 };
 
-                var workDirectory = Path.Combine(System.IO.Directory.GetCurrentDirectory(), "Operator.json");
+                var operatorFile = Path.Combine(System.IO.Directory.GetCurrentDirectory(), "Operator.json");
 
-                if (File.Exists(workDirectory))
+                if (File.Exists(operatorFile))
                 {
                     request.MethodName = "GetOperator";
                 }
@@ -514,7 +513,7 @@ namespace Sense.Socket.AOIClient
                 client.Send(PacketType.Request, request, id);
 
                 var packet = GetResponsePacket(client, id);
-                ResponseData<Configuration> response = GetResponse<Configuration>(packet);
+                ResponseData<ConfigurationBuf> response = GetResponse<ConfigurationBuf>(packet);
                 return response;
             }
             else
@@ -931,7 +930,7 @@ namespace Sense.Socket.AOIClient
 
         #region AlgorithmGeneralParam
 
-        public static ResponseData UpdateConfiguration(this PlatformSocketClient client, IEnumerable<Configuration> configs, bool isOnline = true)
+        public static ResponseData UpdateConfiguration(this PlatformSocketClient client, IEnumerable<ConfigurationBuf> configs, bool isOnline = true)
         {
             if (isOnline)
             {
@@ -949,7 +948,7 @@ namespace Sense.Socket.AOIClient
                     IsRepeated = true
                 };
 
-                foreach (Configuration config in configs)
+                foreach (ConfigurationBuf config in configs)
                 {
                     param.CustomTypeValue.Add(config.ToByteString());
                 }
