@@ -168,7 +168,7 @@ namespace Sense.Socket.AOIClient
                     ClassName = nameof(MaterialTypeRepository),
                 };
 
-                var operatorFile = Path.Combine(System.IO.Directory.GetCurrentDirectory(), "Operator.json");
+                var operatorFile = Path.Combine(Directory.GetCurrentDirectory(), "Operator.json");
 
                 if (File.Exists(operatorFile))
                 {
@@ -660,7 +660,7 @@ namespace Sense.Socket.AOIClient
             MethodParam param = new MethodParam()
             {
                 Type = ParamType.Custom,
-                CustomTypeName = $"{nameof(BlobConfigurationBuf)}"
+                CustomTypeName = nameof(BlobConfigurationBuf)
             };
 
             BlobConfigurationBuf item = new BlobConfigurationBuf()
@@ -703,7 +703,7 @@ namespace Sense.Socket.AOIClient
             MethodParam param = new MethodParam()
             {
                 Type = ParamType.Custom,
-                CustomTypeName = $"{nameof(BlobConfigurationBuf)}"
+                CustomTypeName = nameof(BlobConfigurationBuf)
             };
 
             BlobConfigurationBuf item = new BlobConfigurationBuf()
@@ -740,7 +740,7 @@ namespace Sense.Socket.AOIClient
             MethodParam param = new MethodParam()
             {
                 Type = ParamType.Custom,
-                CustomTypeName = $"{nameof(BlobConfigurationBuf)}",
+                CustomTypeName = nameof(BlobConfigurationBuf),
                 IsRepeated = true
             };
 
@@ -771,7 +771,7 @@ namespace Sense.Socket.AOIClient
             MethodParam param = new MethodParam()
             {
                 Type = ParamType.Custom,
-                CustomTypeName = $"{nameof(BlobConfigurationBuf)}"
+                CustomTypeName = nameof(BlobConfigurationBuf)
             };
 
             param.CustomTypeValue.Add(config.ToByteString());
@@ -798,7 +798,7 @@ namespace Sense.Socket.AOIClient
             MethodParam param = new MethodParam()
             {
                 Type = ParamType.Custom,
-                CustomTypeName = $"{nameof(BlobConfigurationBuf)}"
+                CustomTypeName = nameof(BlobConfigurationBuf)
             };
 
             foreach (BlobConfigurationBuf config in configs)
@@ -828,7 +828,7 @@ namespace Sense.Socket.AOIClient
             MethodParam param = new MethodParam()
             {
                 Type = ParamType.Custom,
-                CustomTypeName = $"{nameof(BlobConfigurationBuf)}"
+                CustomTypeName = nameof(BlobConfigurationBuf)
             };
 
             BlobConfigurationBuf item = new BlobConfigurationBuf()

@@ -34,7 +34,7 @@ namespace Sense.Socket.AOIClient
             int required = this.Index + data.Length;
             if (required > this.Datas.Length)
             {
-                int capacity = (int)Math.Min(this.Length, Math.Max((long)required, (long)this.Datas.Length * 2));
+                int capacity = (int)Math.Min(this.Length, Math.Max(required, (long)this.Datas.Length * 2));
                 var buffer = this.Datas;
                 Array.Resize(ref buffer, capacity);
                 this.Datas = buffer;

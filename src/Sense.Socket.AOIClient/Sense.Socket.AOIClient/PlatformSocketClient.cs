@@ -115,7 +115,7 @@ namespace Sense.Socket.AOIClient
                     {
                         break;
                     }
-                    bool b = Client.Wait(-1);
+                    Client.Wait(-1);
                     _cancellationTokenSource.Token.WaitHandle.WaitOne(_retryGapTime);
                 }
             }
@@ -207,8 +207,7 @@ namespace Sense.Socket.AOIClient
             var size = requestData.Length;
             if (size < Client.MaxPackSize)
             {
-                var send = Client.Send(requestData, size);
-                return send;
+                return Client.Send(requestData, size);
             }
             else
             {
@@ -375,7 +374,7 @@ namespace Sense.Socket.AOIClient
 
         void SendChunkedPackage(byte[] content)
         {
-            int chunkedSize = Convert.ToInt32((Client.MaxPackSize - 1000));
+            int chunkedSize = Convert.ToInt32(Client.MaxPackSize - 1000);
             var len = content.Length % chunkedSize;
             var count = (content.Length / chunkedSize) + (len == 0 ? 0 : 1);
             var md5 = MD5Helper.GetMD5Hash(content);
@@ -383,7 +382,7 @@ namespace Sense.Socket.AOIClient
             for (int i = 0; i < count; i++)
             {
                 var offest = i * chunkedSize;
-                if (content.Length - ((i) * chunkedSize) < chunkedSize)
+                if (content.Length - (i * chunkedSize) < chunkedSize)
                 {
                     chunkedSize = len;
                 }
