@@ -23,14 +23,14 @@ namespace Sense.Socket.AOIClient.Tests
         public ushort Port { get; }
     }
 
-    public class JobTests : IClassFixture<PlatformFixture>
+    public class AOIClientTests : IClassFixture<PlatformFixture>
     {
         private const string MaterialA = "b540b828-2771-11ed-9e83-7486e2299457";
         private const string MaterialB = "be20e447-d299-11ec-9096-34735aab95c2";
         private static readonly string LocalDb = "Data Source=" + Path.Combine(AppContext.BaseDirectory, "local.db") + ";Cache=Shared";
         private readonly PlatformFixture _platform;
 
-        public JobTests(PlatformFixture platform)
+        public AOIClientTests(PlatformFixture platform)
         {
             _platform = platform;
             if (Client.Client?.IsConnected != true)
