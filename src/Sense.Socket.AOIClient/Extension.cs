@@ -989,8 +989,7 @@ namespace Sense.Socket.AOIClient
 
             client.Send(PacketType.Modify, request, id);
 
-            var packet = GetResponsePacket(client, id);
-            ResponseData response = GetResponse(packet);
+            GetResponsePacket(client, id);
         }
         #endregion
 
