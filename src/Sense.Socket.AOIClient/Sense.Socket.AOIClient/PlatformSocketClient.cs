@@ -382,7 +382,7 @@ namespace Sense.Socket.AOIClient
             for (int i = 0; i < count; i++)
             {
                 var offest = i * chunkedSize;
-                if (content.Length - (i * chunkedSize) < chunkedSize)
+                if (content.Length - offest < chunkedSize)
                 {
                     chunkedSize = len;
                 }
